@@ -66,7 +66,7 @@ namespace WDSentinelDriveEnabler
                         byte[] buf = new byte[s.Length + 1];
 
                         s.Read(buf, 0, Convert.ToInt32(s.Length));
-                        fs.Write(buf, 0, Convert.ToInt32(buf.Length - 1));
+                        fs.Write(buf, 0, buf.Length - 1);
                         fs.Flush();
                         fs.Close();
 
